@@ -1,5 +1,4 @@
-// The organization's early-bound classes, as CRM's code generator makes them, with only the
-// members that ActivityComplete uses.
+// The organization's early-bound classes, with only the members that ActivityComplete uses.
 using System;
 using System.Linq;
 using Microsoft.Xrm.Sdk;

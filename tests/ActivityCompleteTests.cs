@@ -1,29 +1,41 @@
-// Tests of ActivityComplete's jobs, each closing an activity with a SetStateRequest on the CRM
-// stand-in, as the start does.
+// Tests of ActivityComplete's jobs, each closing an activity on the CRM stand-in as the start does.
 using System;
 using CrmHost;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Query;
 using Xunit;
 
 namespace TimeAndBillingActivities.Tests
 {
     public class ActivityCompleteTests
     {
-        [Fact]
-        public void ClosedBilledActivityPostsItsTime()
+        [Theory]
+        [InlineData("phonecall", 2, 3)]
+        [InlineData("task", 5, 6)]
+        [InlineData("letter", 4, 5)]
+        [InlineData("fax", 3, 5)]
+        [InlineData("appointment", 3, 4)]
+        [InlineData("serviceappointment", 8, 9)]
+        [InlineData("serviceappointment", 8, 10)]
+        public void ClosedBilledActivityPostsItsTimeUnlessCancelled(string activity, int completed, int cancelled)
         {
-            Assert.Single(Close("phonecall", true, "account:Contoso", 1, 2));
+            Assert.Single(Close(activity, 1, completed));
+            Assert.Empty(Close(activity, 2, cancelled));
         }
 
-        [Fact]
-        public void PostingHoldsTheRegardingRecordAndTheCallersBillingData()
+        [Theory]
+        [InlineData("account", "privavia_accountid")]
+        [InlineData("contact", "privavia_contactid")]
+        [InlineData("privavia_project", "privavia_projectid")]
+        [InlineData("privavia_projecttask", "privavia_projecttaskid")]
+        [InlineData("incident", "privavia_caseid")]
+        public void PostingHoldsTheRegardingRecordAndTheCallersBillingData(string regarding, string lookup)
         {
             var organization = new Organization(Guid.NewGuid());
             DateTime before = DateTime.UtcNow;
-            Entity posting = Assert.Single(Program.Close(organization, "phonecall", true, "account:Contoso", 90, 1, 2, "Call about renewal"));
-            Entity resource = Only(organization, "privavia_resource");
-            Assert.Equal(Only(organization, "account").ToEntityReference(), posting["privavia_accountid"]);
+            Entity posting = Assert.Single(Close("phonecall", 1, 2, true, regarding + ":Contoso", organization));
+            Entity resource = Assert.Single(organization.All("privavia_resource"));
+            Assert.Equal(Assert.Single(organization.All(regarding)).ToEntityReference(), posting[lookup]);
+            Assert.Single(new[] { "privavia_accountid", "privavia_contactid", "privavia_projectid", "privavia_projecttaskid", "privavia_caseid" }, posting.Contains);
             Assert.Equal(resource.ToEntityReference(), posting["privavia_resourceid"]);
             Assert.Equal(resource["privavia_defaultworktypeid"], posting["privavia_worktypeid"]);
             Assert.Equal("Contoso", posting["privavia_name"]);
@@ -34,20 +46,25 @@ namespace TimeAndBillingActivities.Tests
             Assert.Equal(0, posting["privavia_nonbillablehours"]);
         }
 
+        [Theory]
+        [InlineData(false, "account:Contoso")]
+        [InlineData(null, "account:Contoso")]
+        [InlineData(true, "none")]
+        [InlineData(true, "opportunity:Deal")]
+        public void NothingIsPostedWhenUnbilledOrNotLinked(bool? billed, string regarding)
+        {
+            Assert.Empty(Close("phonecall", 1, 2, billed, regarding));
+        }
+
         [Fact]
-        public void CancelledActivityPostsNothing()
+        public void NestedExecutionPostsNothing()
         {
-            Assert.Empty(Close("phonecall", true, "account:Contoso", 2, 3));
+            Assert.Empty(Close("phonecall", 1, 2, true, "account:Contoso", new Organization(Guid.NewGuid(), new RemoteExecutionContext { Depth = 1 })));
         }
 
-        private static DataCollection<Entity> Close(string activity, bool? billed, string regarding, int state, int status)
+        private static DataCollection<Entity> Close(string activity, int state, int status, bool? billed = true, string regarding = "account:Contoso", Organization organization = null)
         {
-            return Program.Close(new Organization(Guid.NewGuid()), activity, billed, regarding, 90, state, status, "Call");
-        }
-
-        private static Entity Only(Organization organization, string entityName)
-        {
-            return Assert.Single(organization.RetrieveMultiple(new QueryExpression(entityName) { ColumnSet = new ColumnSet(true) }).Entities);
+            return Program.Close(organization ?? new Organization(Guid.NewGuid()), activity, billed, regarding, 90, state, status, "Call about renewal");
         }
     }
 }

@@ -1,6 +1,5 @@
-// A plain stand-in for the CRM server, not the real one: it holds the organization's records in
-// memory, does the platform's work for the messages that the plug-in and the start send, and
-// serves the plug-ins that it runs.
+// A plain stand-in for the CRM server, not the real one: it holds the records in memory and does
+// the platform's work for what the plug-in and the start send.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,15 +19,11 @@ namespace CrmHost
         private readonly List<IPlugin> plugins;
         private readonly IPluginExecutionContext context;
 
-        public Organization(Guid userId) : this(new List<Entity>(), new List<IPlugin>(), userId, null)
+        // The organization, as a person or the plug-in execution in progress sees it.
+        public Organization(Guid userId, IPluginExecutionContext context = null, List<Entity> records = null, List<IPlugin> plugins = null)
         {
-        }
-
-        // The organization as one plug-in execution sees it, with that execution's context.
-        private Organization(List<Entity> records, List<IPlugin> plugins, Guid userId, IPluginExecutionContext context)
-        {
-            this.records = records;
-            this.plugins = plugins;
+            this.records = records ?? new List<Entity>();
+            this.plugins = plugins ?? new List<IPlugin>();
             this.UserId = userId;
             this.context = context;
         }
@@ -36,25 +31,11 @@ namespace CrmHost
         public Guid UserId { get; }
 
         // Registers a plug-in post-operation on SetState.
-        public void Register(IPlugin plugin)
-        {
-            this.plugins.Add(plugin);
-        }
+        public void Register(IPlugin plugin) => this.plugins.Add(plugin);
 
-        public IOrganizationService CreateOrganizationService(Guid? userId)
-        {
-            return new Organization(this.records, this.plugins, userId ?? this.UserId, this.context);
-        }
+        public IOrganizationService CreateOrganizationService(Guid? userId) => new Organization(userId ?? this.UserId, this.context, this.records, this.plugins);
 
-        public object GetService(Type serviceType)
-        {
-            if (serviceType == typeof(IPluginExecutionContext))
-            {
-                return this.context;
-            }
-
-            return serviceType == typeof(IOrganizationServiceFactory) ? this : null;
-        }
+        public object GetService(Type serviceType) => serviceType == typeof(IPluginExecutionContext) ? this.context : serviceType == typeof(IOrganizationServiceFactory) ? (object)this : null;
 
         public Guid Create(Entity entity)
         {
@@ -72,8 +53,7 @@ namespace CrmHost
             return result;
         }
 
-        // Answers Equal conditions, "activitypointer" from every activity, each result of the
-        // registered plug-in's early-bound class for the queried entity.
+        // Answers Equal conditions, "activitypointer" from every activity, in the plug-in's classes.
         public EntityCollection RetrieveMultiple(QueryBase query)
         {
             QueryExpression expression = (QueryExpression)query;
@@ -95,8 +75,7 @@ namespace CrmHost
             return results;
         }
 
-        // Runs a query, or sets an activity's state and status and then each plug-in registered on
-        // SetState, one level deeper than the execution that sends the request.
+        // Runs a query, or a SetState and then the plug-ins one level deeper.
         public OrganizationResponse Execute(OrganizationRequest request)
         {
             if (request is RetrieveMultipleRequest retrieve)
@@ -104,23 +83,21 @@ namespace CrmHost
                 return new RetrieveMultipleResponse { Results = { ["EntityCollection"] = this.RetrieveMultiple(retrieve.Query) } };
             }
 
-            if (!(request is SetStateRequest setState))
-            {
-                throw new NotSupportedException(request.RequestName);
-            }
-
+            SetStateRequest setState = (SetStateRequest)request;
             Entity record = this.Find(setState.EntityMoniker.LogicalName, setState.EntityMoniker.Id);
             record["statecode"] = setState.State;
             record["statuscode"] = setState.Status;
-            foreach (IPlugin plugin in this.plugins.ToList())
+            foreach (IPlugin plugin in this.plugins)
             {
                 var execution = new RemoteExecutionContext { UserId = this.UserId, Depth = (this.context?.Depth ?? 0) + 1, MessageName = "SetState", Stage = 40 };
                 execution.InputParameters.AddRange(setState.Parameters);
-                plugin.Execute(new Organization(this.records, this.plugins, this.UserId, execution));
+                plugin.Execute(new Organization(this.UserId, execution, this.records, this.plugins));
             }
 
             return new SetStateResponse();
         }
+
+        public DataCollection<Entity> All(string entityName) => this.RetrieveMultiple(new QueryExpression(entityName) { ColumnSet = new ColumnSet(true) }).Entities;
 
         public void Update(Entity entity) => throw new NotSupportedException();
 
@@ -130,9 +107,6 @@ namespace CrmHost
 
         public void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) => throw new NotSupportedException();
 
-        private Entity Find(string entityName, Guid id)
-        {
-            return this.records.Single(r => r.LogicalName == entityName && r.Id == id);
-        }
+        private Entity Find(string entityName, Guid id) => this.records.Single(r => r.LogicalName == entityName && r.Id == id);
     }
 }

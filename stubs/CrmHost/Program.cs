@@ -3,7 +3,6 @@
 using System;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Query;
 using TimeAndBillingActivities;
 
 namespace CrmHost
@@ -26,24 +25,22 @@ namespace CrmHost
 
             foreach (Entity posting in postings)
             {
-                Console.WriteLine(posting.LogicalName + " " + posting.Id);
                 foreach (var attribute in posting.Attributes)
                 {
                     var reference = attribute.Value as EntityReference;
-                    Console.WriteLine("  " + attribute.Key + ": " + (reference == null ? attribute.Value : reference.LogicalName + " " + reference.Id + " " + reference.Name));
+                    Console.WriteLine(attribute.Key + ": " + (reference == null ? attribute.Value : reference.LogicalName + " " + reference.Id + " " + reference.Name));
                 }
             }
         }
 
-        // Creates the caller's resource, the regarding record and the open activity (a null billed
-        // flag left unset), closes it with ActivityComplete registered, and returns the postings.
+        // Creates the caller's resource, the regarding record and the open activity, closes it with
+        // ActivityComplete registered, and returns the postings.
         public static DataCollection<Entity> Close(Organization organization, string activity, bool? billed, string regarding, int minutes, int state, int status, string description)
         {
-            Guid workType = organization.Create(new Entity("privavia_worktype"));
             organization.Create(new Entity("privavia_resource")
             {
                 ["privavia_user"] = new EntityReference("systemuser", organization.UserId),
-                ["privavia_defaultworktypeid"] = new EntityReference("privavia_worktype", workType),
+                ["privavia_defaultworktypeid"] = new EntityReference("privavia_worktype", organization.Create(new Entity("privavia_worktype"))),
             });
             Entity record = new Entity(activity) { ["actualdurationminutes"] = minutes, ["description"] = description };
             if (billed != null)
@@ -65,7 +62,7 @@ namespace CrmHost
                 State = new OptionSetValue(state),
                 Status = new OptionSetValue(status),
             });
-            return organization.RetrieveMultiple(new QueryExpression("privavia_timeposting") { ColumnSet = new ColumnSet(true) }).Entities;
+            return organization.All("privavia_timeposting");
         }
     }
 }
