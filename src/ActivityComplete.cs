@@ -169,9 +169,8 @@ namespace TimeAndBillingActivities
 
             if (saveTimeCard)
             {
-                // This indexer throws when the resource has no default work type, because a
-                // retrieved entity leaves out null attributes.
-                task.Attributes["privavia_worktypeid"] = res.Attributes["privavia_defaultworktypeid"] as EntityReference;
+                // The work type stays empty when the resource has no default work type.
+                task.Attributes["privavia_worktypeid"] = res.GetAttributeValue<EntityReference>("privavia_defaultworktypeid");
                 // The posting takes the regarding record's name, which is only present when the
                 // reference carries a name.
                 task.Attributes["privavia_name"] = activity.RegardingObjectId.Name;

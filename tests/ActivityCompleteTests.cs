@@ -46,6 +46,14 @@ namespace TimeAndBillingActivities.Tests
             Assert.Equal(0, posting["privavia_nonbillablehours"]);
         }
 
+        [Fact]
+        public void PostingHasNoWorkTypeWhenTheResourceHasNoDefault()
+        {
+            var organization = new Organization(Guid.NewGuid());
+            organization.Create(new Entity("privavia_resource") { ["privavia_user"] = new EntityReference("systemuser", organization.UserId) });
+            Assert.False(Assert.Single(Close("phonecall", 1, 2, organization: organization)).Contains("privavia_worktypeid"));
+        }
+
         [Theory]
         [InlineData(false, "account:Contoso")]
         [InlineData(null, "account:Contoso")]

@@ -19,7 +19,6 @@ namespace CrmHost
         private readonly List<IPlugin> plugins;
         private readonly IPluginExecutionContext context;
 
-        // The organization, as a person or the plug-in execution in progress sees it.
         public Organization(Guid userId, IPluginExecutionContext context = null, List<Entity> records = null, List<IPlugin> plugins = null)
         {
             this.records = records ?? new List<Entity>();
@@ -30,7 +29,6 @@ namespace CrmHost
 
         public Guid UserId { get; }
 
-        // Registers a plug-in post-operation on SetState.
         public void Register(IPlugin plugin) => this.plugins.Add(plugin);
 
         public IOrganizationService CreateOrganizationService(Guid? userId) => new Organization(userId ?? this.UserId, this.context, this.records, this.plugins);
@@ -75,7 +73,6 @@ namespace CrmHost
             return results;
         }
 
-        // Runs a query, or a SetState and then the plug-ins one level deeper.
         public OrganizationResponse Execute(OrganizationRequest request)
         {
             if (request is RetrieveMultipleRequest retrieve)

@@ -33,8 +33,7 @@ namespace CrmHost
             }
         }
 
-        // Creates the caller's resource, the regarding record and the open activity, closes it with
-        // ActivityComplete registered, and returns the postings.
+        // Creates the caller's resource and the activity, closes it, and returns the postings.
         public static DataCollection<Entity> Close(Organization organization, string activity, bool? billed, string regarding, int minutes, int state, int status, string description)
         {
             organization.Create(new Entity("privavia_resource")
