@@ -16,7 +16,7 @@ namespace TimeAndBillingActivities
             XrmContext _context = new XrmContext(service);
 
             // Returns when Depth is above 1, so nested executions, such as those started by the
-            // Create in markComplete, add no time entry.
+            // Create in PostTime, add no time entry.
             if (context.Depth > 1)
             {
                 return;
@@ -25,7 +25,7 @@ namespace TimeAndBillingActivities
             if (context.InputParameters.Contains("EntityMoniker") && context.InputParameters["EntityMoniker"] is EntityReference)
             {
                 var entity = context.InputParameters["EntityMoniker"] as EntityReference;
-                // Finds the billing resources whose user is the caller. markComplete reads only
+                // Finds the billing resources whose user is the caller. PostTime reads only
                 // the first, resource[0], so a caller with no resource record makes that index
                 // throw.
                 var resource = _context.privavia_resourceSet.Where(r => r.privavia_user.Id == context.UserId).ToList();
@@ -46,7 +46,7 @@ namespace TimeAndBillingActivities
                             // service appointments.
                             if (activity.StatusCode.Value != 6)
                             {
-                                this.markComplete(service, activity, resource);
+                                this.PostTime(service, activity, resource);
                             }
                         }
                     }
@@ -58,7 +58,7 @@ namespace TimeAndBillingActivities
                         {
                             if (activity.StatusCode.Value != 3)
                             {
-                                this.markComplete(service, activity, resource);
+                                this.PostTime(service, activity, resource);
                             }
                         }
                     }
@@ -70,7 +70,7 @@ namespace TimeAndBillingActivities
                         {
                             if (activity.StatusCode.Value != 5)
                             {
-                                this.markComplete(service, activity, resource);
+                                this.PostTime(service, activity, resource);
                             }
                         }
                     }
@@ -82,7 +82,7 @@ namespace TimeAndBillingActivities
                         {
                             if (activity.StatusCode.Value != 5)
                             {
-                                this.markComplete(service, activity, resource);
+                                this.PostTime(service, activity, resource);
                             }
                         }
                     }
@@ -94,7 +94,7 @@ namespace TimeAndBillingActivities
                         {
                             if (activity.StatusCode.Value != 4)
                             {
-                                this.markComplete(service, activity, resource);
+                                this.PostTime(service, activity, resource);
                             }
                         }
                     }
@@ -108,7 +108,7 @@ namespace TimeAndBillingActivities
                         {
                             if (activity.StatusCode.Value != 9 && activity.StatusCode.Value != 10)
                             {
-                                this.markComplete(service, activity, resource);
+                                this.PostTime(service, activity, resource);
                             }
                         }
                     }
@@ -121,7 +121,7 @@ namespace TimeAndBillingActivities
         /// activity has no regarding record, or when that record is not an account, contact,
         /// project, project task or case.
         /// </summary>
-        private void markComplete(IOrganizationService service, ActivityPointer activity, List<privavia_resource> resource)
+        private void PostTime(IOrganizationService service, ActivityPointer activity, List<privavia_resource> resource)
         {
             if (activity.RegardingObjectId == null)
             {
