@@ -128,7 +128,7 @@ namespace TimeAndBillingActivities
                 return;
             }
 
-            Entity task = new Entity { LogicalName = privavia_timeposting.EntityLogicalName };
+            Entity posting = new Entity { LogicalName = privavia_timeposting.EntityLogicalName };
             // Reads the default work type before any link is known, so this retrieve runs even
             // when no posting is created.
             Entity res = service.Retrieve(privavia_resource.EntityLogicalName, resource[0].Id, new Microsoft.Xrm.Sdk.Query.ColumnSet("privavia_defaultworktypeid"));
@@ -138,50 +138,50 @@ namespace TimeAndBillingActivities
             // another, but only one can match a given logical name.
             if (activity.RegardingObjectId.LogicalName.ToLower() == "account")
             {
-                task.Attributes["privavia_accountid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
+                posting.Attributes["privavia_accountid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
                 saveTimeCard = true;
             }
 
             if (activity.RegardingObjectId.LogicalName.ToLower() == "contact")
             {
-                task.Attributes["privavia_contactid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
+                posting.Attributes["privavia_contactid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
                 saveTimeCard = true;
             }
 
             if (activity.RegardingObjectId.LogicalName.ToLower() == privavia_project.EntityLogicalName)
             {
-                task.Attributes["privavia_projectid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
+                posting.Attributes["privavia_projectid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
                 saveTimeCard = true;
             }
 
             if (activity.RegardingObjectId.LogicalName.ToLower() == privavia_projecttask.EntityLogicalName)
             {
-                task.Attributes["privavia_projecttaskid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
+                posting.Attributes["privavia_projecttaskid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
                 saveTimeCard = true;
             }
 
             if (activity.RegardingObjectId.LogicalName.ToLower() == "incident")
             {
-                task.Attributes["privavia_caseid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
+                posting.Attributes["privavia_caseid"] = new EntityReference(activity.RegardingObjectId.LogicalName, activity.RegardingObjectId.Id);
                 saveTimeCard = true;
             }
 
             if (saveTimeCard)
             {
                 // The work type stays empty when the resource has no default work type.
-                task.Attributes["privavia_worktypeid"] = res.GetAttributeValue<EntityReference>("privavia_defaultworktypeid");
+                posting.Attributes["privavia_worktypeid"] = res.GetAttributeValue<EntityReference>("privavia_defaultworktypeid");
                 // The posting takes the regarding record's name, which is only present when the
                 // reference carries a name.
-                task.Attributes["privavia_name"] = activity.RegardingObjectId.Name;
-                task.Attributes["privavia_timepostdate"] = DateTime.UtcNow;
-                task.Attributes["privavia_description"] = activity.Description;
-                task.Attributes["privavia_resourceid"] = new EntityReference(privavia_resource.EntityLogicalName, resource[0].Id);
+                posting.Attributes["privavia_name"] = activity.RegardingObjectId.Name;
+                posting.Attributes["privavia_timepostdate"] = DateTime.UtcNow;
+                posting.Attributes["privavia_description"] = activity.Description;
+                posting.Attributes["privavia_resourceid"] = new EntityReference(privavia_resource.EntityLogicalName, resource[0].Id);
                 // Both hour fields take the duration in minutes unconverted, so a 90-minute call
                 // records 90 in each. The non-billable hours are always 0.
-                task.Attributes["privavia_billablehours"] = activity.ActualDurationMinutes;
-                task.Attributes["privavia_actualbillablehours"] = activity.ActualDurationMinutes;
-                task.Attributes["privavia_nonbillablehours"] = 0;
-                service.Create(task);
+                posting.Attributes["privavia_billablehours"] = activity.ActualDurationMinutes;
+                posting.Attributes["privavia_actualbillablehours"] = activity.ActualDurationMinutes;
+                posting.Attributes["privavia_nonbillablehours"] = 0;
+                service.Create(posting);
             }
         }
     }
